@@ -183,7 +183,7 @@ public class GameManager : MonoBehaviour
 
     private void Start()
     {
-        
+        finishTurnBtn.onClick.AddListener(ExecuteTurn);
     }
 
     void Update()
@@ -263,8 +263,17 @@ public class GameManager : MonoBehaviour
         if(!hoverObject.activeSelf)
         {
             var hoveredCon = GetConnections().Find((Connection c) => { return c.hovered; } );
+            // As with nodes, a click on a connection queues its action when released on it.
+            if(Input.GetMouseButtonDown(0))
+            {
+                pressedCon = hoveredCon;
+            }
             if(hoveredCon != null)
             {
+                if(Input.GetMouseButtonUp(0) && hoveredCon == pressedCon)
+                {
+                    PushNewAction(hoveredCon.nodeA.id, hoveredCon.nodeB.id, true);
+                }
                 var action = CalcActionBetweenNodes(currentPlayer, hoveredCon.nodeA.id, hoveredCon.nodeB.id, Input.GetKey(altActionKey), true);
                 if(action != ActionType.NONE)
                 {
@@ -641,7 +650,7 @@ public class GameManager : MonoBehaviour
         {
             case ActionType.MOVE_HALF_UNITS:
             case ActionType.MOVE_ALL_UNITS:
-                Debug.Log("Moving units from " + nodeTo.id + " to " + nodeFrom.id);
+                Debug.Log("Moving units from " + nodeFrom.id + " to " + nodeTo.id);
                 if(action.intendedAction == ActionType.MOVE_ALL_UNITS)
                 {
                     nodeTo.Units += nodeFrom.Units;
@@ -663,7 +672,7 @@ public class GameManager : MonoBehaviour
                 if(nodeTo.Units > 0 )   { nodeTo.Owner = currentPlayer; }
                 break;
             case ActionType.ATTACK_NODE_WITH_HALF:
-                Debug.Log("Attacking hostile units with half from " + nodeTo.id + " to " + nodeFrom.id);
+                Debug.Log("Attacking hostile units with half from " + nodeFrom.id + " to " + nodeTo.id);
                 
                 // The same number of units leaves the source as hits the target, so an attack with
                 // all units always empties the source.
@@ -686,7 +695,7 @@ public class GameManager : MonoBehaviour
                 }
                 break;
             case ActionType.ATTACK_NODE_WITH_ALL:
-                Debug.Log("Attacking hostile units with all from " + nodeTo.id + " to " + nodeFrom.id);
+                Debug.Log("Attacking hostile units with all from " + nodeFrom.id + " to " + nodeTo.id);
                 attackingUnits = nodeFrom.Units;
                 
                 nodeTo.Units -= attackingUnits;
@@ -705,7 +714,7 @@ public class GameManager : MonoBehaviour
                 }
                 break;
             case ActionType.ATTACK_CON_WITH_HALF:
-                Debug.Log("Attacking hostile construction with half from " + nodeTo.id + " to " + nodeFrom.id);
+                Debug.Log("Attacking hostile construction with half from " + nodeFrom.id + " to " + nodeTo.id);
                 
                 attackingUnits = nodeFrom.Units / 2;
                 
@@ -716,12 +725,13 @@ public class GameManager : MonoBehaviour
                 // pending connection.
                 if(nodeTo.Units <= 0) {
                     nodeTo.Owner = nodeTo.Units == 0 ? -1 : currentPlayer;
+                    nodeTo.Units = System.Math.Abs(nodeTo.Units);
                     connection.state = Connection.BuildState.EMPTY;
                     connection.DelConnect();
                 }
                 break;
             case ActionType.ATTACK_CON_WITH_ALL:
-                Debug.Log("Attacking hostile construction with all from " + nodeTo.id + " to " + nodeFrom.id);
+                Debug.Log("Attacking hostile construction with all from " + nodeFrom.id + " to " + nodeTo.id);
                 
                 attackingUnits = nodeFrom.Units;
                     
@@ -730,18 +740,19 @@ public class GameManager : MonoBehaviour
 
                 if(nodeTo.Units <= 0) {
                     nodeTo.Owner = nodeTo.Units == 0 ? -1 : currentPlayer;
+                    nodeTo.Units = System.Math.Abs(nodeTo.Units);
                     connection.state = Connection.BuildState.EMPTY;
                     connection.DelConnect();
                 }
                 break;
             case ActionType.CONSTRUCT_CON:
-                Debug.Log("Starting construction from " + nodeTo.id + " to " + nodeFrom.id);
+                Debug.Log("Starting construction from " + nodeFrom.id + " to " + nodeTo.id);
                 connection.state = Connection.BuildState.CONSTRUCTING;
                 connection.SetConnect();
                 connection.constructingPlayerId = action.player;
                 break;
             case ActionType.DESTRUCT_CON:
-                Debug.Log("Starten deconstruction from " + nodeTo.id + " to " + nodeFrom.id);
+                Debug.Log("Starten deconstruction from " + nodeFrom.id + " to " + nodeTo.id);
                 connection.state = Connection.BuildState.DECONSTRUCTING;
                 connection.DelConnect();
                 connection.constructingPlayerId = action.player;
@@ -753,7 +764,7 @@ public class GameManager : MonoBehaviour
                     return;
                 }
                 player.energy -= 2;
-                Debug.Log("Exploding connection from " + nodeTo.id + " to " + nodeFrom.id);
+                Debug.Log("Exploding connection from " + nodeFrom.id + " to " + nodeTo.id);
                 connection.state = Connection.BuildState.EMPTY;
                 connection.DelConnect();
                 break;
