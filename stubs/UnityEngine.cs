@@ -143,7 +143,7 @@ namespace UnityEngine
             new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
     }
 
-    public enum KeyCode { None, LeftShift }
+    public enum KeyCode { LeftShift }
 
     // The host sets the cursor, the left button and the held keys; the engine's loop remembers the
     // button of the frame before, so that a press or a release shows for one frame.
