@@ -605,9 +605,9 @@ public class GameManager : MonoBehaviour
         totalEnergyCost += ActionTypeEnergyUsage[action.intendedAction];
 
         // The new action's cost is included in the total, so an action is queued only while the
-        // whole queue still fits the player's current energy. NONE is never queued, but the
-        // unqueued action is still returned.
-        if(intendedAction != ActionType.NONE && (players.Find((Player p) => { return p.id == _player; } )).energy >= totalEnergyCost)
+        // whole queue still fits the player's current energy. NONE is never queued, nor anything
+        // for a player that doesn't exist, but the unqueued action is still returned.
+        if(intendedAction != ActionType.NONE && (players.Find((Player p) => { return p.id == _player; } ))?.energy >= totalEnergyCost)
         {
             PushAction(action);
         }

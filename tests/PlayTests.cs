@@ -65,6 +65,12 @@ public class PlayTests
         Frame();
         Assert.Equal(new[] { "Move troops (0>1)" }, Queue(manager));
         Assert.Equal(("15 (0)", "4 (19)"), (Label(manager, 0), Label(manager, 1)));
+
+        // Before the first turn no player is current, so a drag from the unowned node queues nothing.
+        manager = Scene.Load();
+        manager.currentPlayer = -1;
+        Drag(manager, 3, 0);
+        Assert.Empty(manager.actions);
     }
 
     [Fact]
